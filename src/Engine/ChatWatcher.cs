@@ -232,7 +232,7 @@ public sealed class ChatWatcher : IDisposable
                 // Hold a dealer-shaped line from a stranger until the same
                 // sender is confirmed as the dealer. Plain chat stays ignored.
                 var buffersStructuralCandidate =
-                    parsed.Kind != DealerMessageKind.None && senderIdentities.Count > 0;
+                    parsed.Kind != DealerMessageKind.Unknown && senderIdentities.Count > 0;
                 // A line without an identity could never be matched to a confirmed dealer later,
                 // so it is not held.
                 if (buffersStructuralCandidate)
@@ -576,7 +576,7 @@ public sealed class ChatWatcher : IDisposable
             Kind = parsed.Kind, Detail = Describe(parsed)
         });
 
-        if (parsed.Kind == DealerMessageKind.None)
+        if (parsed.Kind == DealerMessageKind.Unknown)
             return;
 
         state.LastDealerMessage = DateTime.Now;
@@ -1832,7 +1832,7 @@ public sealed class ChatWatcher : IDisposable
             parts.Add("subject=" + parsed.SubjectName);
         if (!string.IsNullOrWhiteSpace(parsed.EntryName))
             parts.Add("name=" + parsed.EntryName + (string.IsNullOrWhiteSpace(parsed.EntryWorld) ? string.Empty : "@" + parsed.EntryWorld));
-        if (parsed.Outcome != RoundOutcome.None)
+        if (parsed.Outcome != RoundOutcome.Unknown)
             parts.Add($"outcome={parsed.Outcome}");
         if (parsed.Amount is not null)
             parts.Add($"amount={parsed.Amount}");

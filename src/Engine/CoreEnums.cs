@@ -78,6 +78,7 @@ public enum RoundOutcome
 
 public enum DealerEventType
 {
+    None,
     /// <summary>
     /// Starts at 1, so the zero value is never a valid event.
     /// </summary>

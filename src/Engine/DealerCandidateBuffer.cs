@@ -23,7 +23,7 @@ public sealed class DealerCandidateBuffer
         DealerMessageKind kind,
         DateTime now)
     {
-        if (kind == DealerMessageKind.None ||
+        if (kind == DealerMessageKind.Unknown ||
             senderIdentities.Count == 0 ||
             string.IsNullOrWhiteSpace(text))
         {

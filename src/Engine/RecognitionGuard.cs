@@ -42,7 +42,7 @@ public sealed class RecognitionGuard
         return key.Length > 0 && roundBets.Add(key);
     }
 
-    public bool TryAcceptResult(string name, string world, int? handIndex, bool summary)
+    public bool TryAcceptResult(string name, string world, int? handIndex, bool isSummary)
     {
         var key = PlayerKey(name, world);
         var nameKey = NameKey(name);
@@ -53,7 +53,7 @@ public sealed class RecognitionGuard
 
         // A summary is keyed by name alone and is refused if that name already has a hand result
         // on any world; once accepted, it blocks every later hand result for that name.
-        if (summary)
+        if (isSummary)
         {
             if (summaryResults.Contains(nameKey) || HasDetailedResult(nameKey))
             {

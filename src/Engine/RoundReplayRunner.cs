@@ -384,7 +384,7 @@ public static class RoundReplayRunner
         // The dealer is left out when neither cards nor announced points are known.
         if (dealer != "?") parts.Add("dealer=" + dealer);
         if (state.IsMyTurn) parts.Add("my turn");
-        if (state.DiceGoTo != Prompting.DiceAction.None)
+        if (state.DiceGoTo != DealTarget.Nobody)
             parts.Add("dice->" + state.DiceGoTo.ToString());
         var offers = (state.OffersHit ? "H" : string.Empty)
             + (state.OffersStand ? "S" : string.Empty)

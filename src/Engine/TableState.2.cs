@@ -319,13 +319,13 @@ public sealed class TableState
         PhaseChangedAt = DateTime.Now;
     }
 
-    public void AddLog(string text, DealerMessageKind kind, bool aboutMe)
+    public void AddLog(string text, DealerMessageKind kind, bool isMe = false)
     {
         Log.Add(new LogEntry
         {
             Text = text,
             Kind = kind,
-            AboutMe = aboutMe,
+            AboutMe = isMe,
         });
         if (Log.Count > MaxLog)
             Log.RemoveRange(0, Log.Count - MaxLog);

@@ -1,5 +1,3 @@
-using BlackjackSolver.Prompting;
-
 namespace BlackjackSolver.Engine;
 
 /// <summary>The rule set for the table, as currently configured.</summary>

@@ -81,9 +81,9 @@ internal static class BjUi
         ImGui.Spacing();
     }
 
-    public static void DrawSectionHeader(string title, string? description = null, Vector4? accent = null)
+    public static void DrawSectionHeader(string title, string? description = null, Vector4? color = null)
     {
-        var colour = accent ?? BjTheme.Gold;
+        var colour = color ?? BjTheme.Gold;
         ImGui.TextColored(colour, title.ToUpperInvariant());
         if (!string.IsNullOrWhiteSpace(description))
         {
@@ -94,7 +94,8 @@ internal static class BjUi
         ImGui.Spacing();
     }
 
-    public static void DrawCard(string id, float height, Action draw, Vector4? accent = null, bool noScrollbar = true)
+    public static void DrawCard(string id, float height, Action draw, Vector4? accent = null, bool noScrollbar = true,
+        bool drawBackground = true)
     {
         // The caller's height is a floor. A card grows to fit the content measured on an earlier
         // frame, so a card that overflows is cut off for one frame and then resized.
@@ -102,7 +103,7 @@ internal static class BjUi
             ? Math.Max(height, measured)
             : height;
 
-        DrawCardCore(id, new Vector2(0, effectiveHeight), draw, accent, noScrollbar, () =>
+        DrawCardCore(id, new Vector2(0, effectiveHeight), draw, accent, noScrollbar, drawBackground, () =>
         {
             // The cursor Y is local to the child after draw() has run, so it is the content
             // bottom. Adding 13px leaves room below, and rounding up avoids sub-pixel changes.
@@ -120,17 +121,18 @@ internal static class BjUi
 
     public static void DrawSizedCard(string id, Vector2 size, Action draw, Vector4? accent = null, bool noScrollbar = true)
     {
-        DrawCardCore(id, size, draw, accent, noScrollbar, null);
+        DrawCardCore(id, size, draw, accent, noScrollbar, true, null);
     }
 
-    private static void DrawCardCore(string id, Vector2 size, Action draw, Vector4? accent, bool noScrollbar, Action? measure)
+    private static void DrawCardCore(string id, Vector2 size, Action draw, Vector4? accent, bool noScrollbar,
+        bool drawBackground, Action? measure)
     {
         // In the crimson neon theme the accent border is dropped in favour of the animated wave
         // along the top edge.
         var borderColour = accent.HasValue && !BjTheme.IsCrimsonNeon
             ? accent.Value with { W = 0.48f }
             : BjTheme.Border;
-        ImGui.PushStyleColor(ImGuiCol.ChildBg, BjTheme.Card);
+        ImGui.PushStyleColor(ImGuiCol.ChildBg, drawBackground ? BjTheme.Card : BjTheme.Card with { W = 0f });
         ImGui.PushStyleColor(ImGuiCol.Border, borderColour);
         ImGui.PushStyleVar(ImGuiStyleVar.ChildRounding, 10f);
         ImGui.PushStyleVar(ImGuiStyleVar.ChildBorderSize, 1f);
@@ -258,7 +260,7 @@ internal static class BjUi
         return size == default ? ImGui.Button(label) : ImGui.Button(label, size);
     }
 
-    public static bool AccentButton(string label, Vector4 accent, bool highlighted, Vector2 size = default)
+    public static bool AccentButton(string label, Vector4 accent, bool highlighted = false, Vector2 size = default)
     {
         // The hover and active alphas are offsets from this base, so highlighted buttons stay
         // stronger in every state.

@@ -616,11 +616,11 @@ public class ConfigWindow : Window, System.IDisposable
             // dealer from a newly created one. With no current dealer, a profile without a sender
             // is created.
             int activeBefore = DealerProfileCatalog.FindBySender(configuration.DealerProfiles, dealer);
-            var profile = DealerProfileCatalog.GetOrCreate(configuration.DealerProfiles, dealer);
-            selectedDealerProfile = configuration.DealerProfiles.IndexOf(profile);
+            var createdProfile = DealerProfileCatalog.GetOrCreate(configuration.DealerProfiles, dealer);
+            selectedDealerProfile = configuration.DealerProfiles.IndexOf(createdProfile);
             deleteProfileArmed = -1;
             profileStatus = activeBefore >= 0
-                ? ProfileLabel(profile) + " already belongs to the current dealer."
+                ? ProfileLabel(createdProfile) + " already belongs to the current dealer."
                 : string.IsNullOrWhiteSpace(dealer)
                     ? "Profile created. Set its exact sender before adding it to recognition."
                     : "Profile created for " + dealer + ".";
@@ -927,7 +927,7 @@ public class ConfigWindow : Window, System.IDisposable
                                             false);
 
         // Any non-None kind counts as recognised, even without detected actions.
-        profileTestPassed = parsed.Kind != DealerMessageKind.None;
+        profileTestPassed = parsed.Kind != DealerMessageKind.Unknown;
         var details = new List<string>
         {
             $"Parser result: {parsed.Kind}.",
@@ -946,7 +946,7 @@ public class ConfigWindow : Window, System.IDisposable
         if (parsed.FromEventTemplate) details.Add("Matched by this dealer profile.");
         // Reports the reason an unclassified line was not taken as a prompt, based on the action
         // count detected above.
-        if (parsed.Kind == DealerMessageKind.None && offered.Count < 2)
+        if (parsed.Kind == DealerMessageKind.Unknown && offered.Count < 2)
             details.Add("Safety block: at least two distinct actions must be detected.");
         profileTestResult = string.Join(" ", details);
     }
@@ -1106,7 +1106,7 @@ public class ConfigWindow : Window, System.IDisposable
             ImGui.TextColored(BjTheme.Text,
                 $"{result.Steps.Count} lines  |  {result.ErrorCount} errors  |  {result.WarningCount} warnings  |  {result.IgnoredCount} ignored chatter  |  {result.DuplicateCount} duplicates");
             ImGui.TextWrapped("Final state: " + result.FinalState);
-            if (result.PlayerOutcome != RoundOutcome.None)
+            if (result.PlayerOutcome != RoundOutcome.Unknown)
                 ImGui.TextColored(BjTheme.Gold, "Player result: " + result.PlayerOutcome);
         }, accent: result.Passed ? BjTheme.Success : BjTheme.Waiting);
 
@@ -1144,13 +1144,13 @@ public class ConfigWindow : Window, System.IDisposable
         // whose expected kind differs. SmallButton is evaluated last, so it is drawn only when the
         // earlier conditions hold.
         if (step.IsDealerLine && LooksLikeReplayPrompt(step) &&
-            (step.ActualKind == DealerMessageKind.None || step.ExpectedKind is { } expected && expected != step.ActualKind) &&
+            (step.ActualKind == DealerMessageKind.Unknown || step.ExpectedKind is { } expected && expected != step.ActualKind) &&
             ImGui.SmallButton($"Map phrase##replaystep{step.Number}"))
         {
             BeginReplayMapping(step);
         }
         if (step.IsDealerLine &&
-            (step.ActualKind == DealerMessageKind.None || step.ExpectedKind is { } expectedEvent && expectedEvent != step.ActualKind))
+            (step.ActualKind == DealerMessageKind.Unknown || step.ExpectedKind is { } expectedEvent && expectedEvent != step.ActualKind))
         {
             ImGui.SameLine();
             if (ImGui.SmallButton($"Map event##replaystep{step.Number}"))
@@ -1393,10 +1393,10 @@ public class ConfigWindow : Window, System.IDisposable
         if (RecognitionText.ContainsPhrase(normalised, "my turn")) return DealerEventType.DealerTurn;
         if (RecognitionText.ContainsPhrase(normalised, "spotlight") ||
             RecognitionText.ContainsPhrase(normalised, "time to shine")) return DealerEventType.PlayerDeal;
-        // "bust" means a settled result only when the parser already classed the line as Result or
-        // Payout; otherwise it is treated as the player busting mid-round.
+        // "bust" means a settled result only when the parser already classed the line as a result
+        // entry or summary; otherwise it is treated as the player busting mid-round.
         if (RecognitionText.ContainsPhrase(normalised, "bust"))
-            return kind is DealerMessageKind.Result or DealerMessageKind.Payout
+            return kind is DealerMessageKind.ResultEntry or DealerMessageKind.ResultSummary
                 ? DealerEventType.ResultBust : DealerEventType.PlayerBust;
         return DealerEventType.RoundStart;
     }

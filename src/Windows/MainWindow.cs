@@ -567,7 +567,7 @@ public class MainWindow : Window, IDisposable
                 details.Add("waiting");
             }
 
-            if (view.Outcome != HandOutcome.None)
+            if (view.Outcome != HandOutcome.Open)
             {
                 details.Add(view.Outcome.ToString().ToLowerInvariant());
             }
@@ -970,7 +970,7 @@ public class MainWindow : Window, IDisposable
             for (var i = state.Sniffer.Count - 1; i >= 0; i--)
             {
                 var entry = state.Sniffer[i];
-                var colour = entry.Kind == DealerMessageKind.Unrecognised ? BjTheme.Muted : BjTheme.Text;
+                var colour = entry.Kind == DealerMessageKind.Unknown ? BjTheme.Muted : BjTheme.Text;
                 ImGui.TextColored(colour, $"{entry.Time:HH:mm:ss} [{entry.Kind}]");
                 ImGui.SameLine();
                 if (ImGui.SmallButton($"Map phrase##sniffer{i}"))
@@ -1289,7 +1289,7 @@ public class MainWindow : Window, IDisposable
         {
             // This method is only reached for kinds the switch above does not list. A bust seen on
             // a dealer-turn or dealer-hit line is the dealer's bust, not the player's.
-            return entry.Kind is DealerMessageKind.DealerTurn or DealerMessageKind.DealerHit
+            return entry.Kind is DealerMessageKind.TurnAnnouncement or DealerMessageKind.HitAnnouncement
                 ? DealerEventType.ResultBust
                 : DealerEventType.PlayerBust;
         }

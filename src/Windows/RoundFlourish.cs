@@ -26,7 +26,7 @@ internal static class RoundFlourish
             return;
 
         var outcome = state.LastOutcome;
-        if( outcome == RoundOutcome.None )
+        if( outcome == RoundOutcome.Unknown )
             return;
 
         // A floor of 1.5 s keeps the 0.16 s fade-in and 0.55 s fade-out from overlapping. It also
