@@ -277,9 +277,10 @@ public static class RoundReplayInputParser
         out RoundReplayLine replay)
     {
         replay = new RoundReplayLine();
-        // Fixed columns: hh:mm:ss in 0–7, two spaces in 8–9, kind name padded across 10–29,
-        // content from 30. A length of at least 31 keeps Substring(10, 20) in range.
-        if (line.Length < 31 ||
+        // hh:mm:ss in columns 0–7, two spaces in 8–9, then the kind name as the word starting at
+        // column 10: padded to 20 columns, or longer when the name is, and the content after it.
+        var kindEnd = line.Length < 31 ? -1 : line.IndexOf(' ', 10);
+        if (kindEnd < 0 ||
             line[8] != ' ' ||
             line[9] != ' ' ||
             !TimeSpan.TryParseExact(
@@ -287,13 +288,13 @@ public static class RoundReplayInputParser
                 @"hh\:mm\:ss",
                 CultureInfo.InvariantCulture,
                 out var time) ||
-            !Enum.TryParse<DealerMessageKind>(line.Substring(10, 20).Trim(), true, out var kind))
+            !Enum.TryParse<DealerMessageKind>(line[10..kindEnd], true, out var kind))
         {
             return false;
         }
 
         // This layout has no chat kind, so ChatKind stays -1.
-        var content = line[30..].TrimStart();
+        var content = line[kindEnd..].TrimStart();
         if (string.IsNullOrWhiteSpace(content))
         {
             return false;

@@ -83,9 +83,19 @@ namespace DalamudStandIn
     /// Every framework service the plug-in uses. The configuration is kept as JSON in the data
     /// folder, next to the plug-in's config directory, so a second run reads back the first.
     /// </summary>
-    public sealed class HostServices(string dataFolder, string pluginName)
+    public sealed class HostServices
         : IDalamudPluginInterface, IUiBuilder, ICommandManager, IChatGui, IPluginLog, IPlayerState, ITargetManager
     {
+        private readonly string dataFolder;
+        private readonly string pluginName;
+
+        public HostServices(string dataFolder, string pluginName)
+        {
+            this.dataFolder = dataFolder;
+            this.pluginName = pluginName;
+            ImGui.Reset();
+        }
+
         private static readonly JsonSerializerSettings ConfigJson = new()
         {
             TypeNameHandling = TypeNameHandling.Auto,

@@ -33,6 +33,16 @@ namespace Dalamud.Bindings.ImGui
         private static string? comboLabel;
         private static readonly DateTime Started = DateTime.Now;
 
+        /// <summary>A new host starts with a new interface: no tab or header state, no input.</summary>
+        internal static void Reset()
+        {
+            KnownTabs.Clear();
+            OpenTabs.Clear();
+            OpenHeaders.Clear();
+            HostUi.Pending.Clear();
+            HostUi.MouseClicked = HostUi.Ctrl = false;
+        }
+
         internal static void BeginFrame()
         {
             Frame.Clear();

@@ -71,6 +71,8 @@ while (input.ReadLine() is { } raw)
             HostUi.Ctrl = rest == "on";
         else if (word == "mouse")
             HostUi.Mouse();
+        else if (word == "wait" && double.TryParse(rest, out var seconds))
+            Thread.Sleep(TimeSpan.FromSeconds(seconds));
         else if ((channels.TryGetValue(word, out var kind) || Enum.TryParse(word, out kind)) && rest.Length > 0)
         {
             // "<channel> <Sender>: <text>", or "<channel> <text>" / "<channel> : <text>" without a sender.
@@ -79,7 +81,7 @@ while (input.ReadLine() is { } raw)
             services.ReceiveChat(kind, sender, colon >= 0 ? rest[(colon + 2)..] : rest);
         }
         else
-            Console.WriteLine("(unknown line; try: login NAME, party SENDER: TEXT, /bjhelp, open main, draw, click LABEL, set LABEL = VALUE, ctrl on, mouse, quit)");
+            Console.WriteLine("(unknown line; try: login NAME, party SENDER: TEXT, /bjhelp, open main, draw, click LABEL, set LABEL = VALUE, ctrl on, mouse, wait SECONDS, quit)");
     }
     catch (Exception error)
     {
