@@ -45,7 +45,7 @@ namespace Dalamud.Game.Command
     {
         public delegate void HandlerDelegate(string command, string arguments);
 
-        public HandlerDelegate Handler { get; } = handler;
+        internal HandlerDelegate Handler { get; } = handler;
 
         public string HelpMessage { get; set; } = string.Empty;
     }

@@ -7,7 +7,7 @@ namespace Dalamud.Interface.Windowing
 {
     public abstract class Window(string name)
     {
-        public string WindowName { get; } = name;
+        internal string WindowName { get; } = name;
 
         public ImGuiWindowFlags Flags { get; set; }
 
@@ -35,11 +35,11 @@ namespace Dalamud.Interface.Windowing
         }
     }
 
-    public sealed class WindowSystem(string? name = null)
+    public sealed class WindowSystem(string name)
     {
         private readonly List<Window> windows = [];
 
-        public string? Namespace { get; } = name;
+        internal string Name { get; } = name;
 
         public void AddWindow(Window window) => windows.Add(window);
 

@@ -380,7 +380,7 @@ public class JobTests
     }
 
     [Fact]
-    public void RoundReplay_RunsPastedTextInIsolation()
+    public void RoundReplay_RunsPastedTextInIsolation_AndMapsAStepIntoTheDealersProfile()
     {
         using var h = new Harness();
         h.Config.AdvancedSettings = true;
@@ -399,6 +399,12 @@ public class JobTests
         Assert.Contains("#6  [ResultEntry]  DealerTurn -> Results", frame);
         Assert.Empty(h.State.Hands);
         Assert.Empty(h.Stats.Players);
+
+        h.Draw("##roundreplayinput = New round!\nAeris Vale, what now? Risk it or stay?", "Run pasted replay");
+        Assert.Contains("#2  [Unknown]", h.Draw("Map phrase##replaystep2"));
+        h.Draw("Stable phrase##replaymap = risk it", "Save mapping##replay");
+        Assert.Contains("#2  [TurnPrompt]", h.Draw());
+        Assert.Equal("risk it", h.Config.DealerProfiles.Single().Phrases.Single().Phrase);
     }
 
     [Fact]
