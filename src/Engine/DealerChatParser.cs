@@ -1647,8 +1647,11 @@ public static class DealerChatParser
         @"(?:you have|have|has|hat|hast du|du hast|is|ist|shows?|zeigt)\s+(?:splittable\s+|teilbare\s+)?(?<total>\d{1,2})" + SoftTail + @"\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
+    /// <summary>
+    /// The hand markers "[Hand 2]" and "(hand 2)" carry a hand index, not a total.
+    /// </summary>
     private static readonly Regex HandTotalWord = new(
-        @"(?:hand|blatt)\s*(?:is|ist|has|hat)?\s*[:=]?\s*(?<total>\d{1,2})" + SoftTail + @"\b",
+        @"(?<![\[(]\s*)(?:hand|blatt)\s*(?:is|ist|has|hat)?\s*[:=]?\s*(?<total>\d{1,2})" + SoftTail + @"\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly Regex FinishedWord = new(

@@ -92,15 +92,18 @@ public class ParserTests
     }
 
     [Fact]
-    public void Dice_NeedTheRangeUnlessLoose_AndHandIndexesAreRead()
+    public void Dice_NeedTheRangeUnlessLoose_AndHandIndexesAreNotTakenForTotals()
     {
         Assert.Equal(7, DealerChatParser.Parse("Random! (1-13) 7").DiceValue);
         Assert.NotEqual(DealerMessageKind.DiceRoll, DealerChatParser.Parse("Aeris rolls 9").Kind);
         Assert.Equal(9, DealerChatParser.Parse("Aeris rolls 9", null, null, true).DiceValue);
         Assert.Null(DealerChatParser.Parse("Random! (1-100) 57").DiceValue);
 
-        Assert.Equal(2, DealerChatParser.Parse("[Hand 2] Aeris Vale, your hand: ♠10 ♥6").HandIndex);
         Assert.Equal(2, DealerChatParser.Parse("Aeris Vale (2nd hand), your hand: ♠10 ♥6").HandIndex);
+        var marked = DealerChatParser.Parse("Aeris Vale, your turn! [Hand 2] You have 11. Would you like to hit or stand?");
+        Assert.Equal((2, 11), (marked.HandIndex!.Value, marked.PlayerTotal!.Value));
+        Assert.Null(DealerChatParser.Parse("Aeris Vale (hand 2), would you like to hit or stand?").PlayerTotal);
+        Assert.Equal(16, DealerChatParser.Parse("Your hand: 16").PlayerTotal);
     }
 
     [Fact]
