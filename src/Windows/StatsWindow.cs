@@ -162,12 +162,6 @@ public class StatsWindow : Window, IDisposable
         BjUi.DrawStat("counted as you", names.Count > 0 ? string.Join(", ", names) : "nobody yet - log in or add an alias in Settings",
             names.Count > 0 ? BjTheme.Text : BjTheme.Waiting);
 
-        var net = stats.MyRounds.Sum(round => round.Net);
-        ImGui.SameLine(0, 24f);
-        BjUi.DrawStat("your rounds", stats.MyRounds.Count.ToString(CultureInfo.CurrentCulture));
-        ImGui.SameLine(0, 24f);
-        BjUi.DrawStat("net", $"{Signed(net)} gil", net >= 0 ? BjTheme.Positive : BjTheme.Negative);
-
         ImGui.Spacing();
         if (stats.MyRounds.Count == 0)
         {

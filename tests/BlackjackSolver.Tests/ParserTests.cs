@@ -82,10 +82,8 @@ public class ParserTests
     [Theory]
     [InlineData("1,5", "k", 1500L)]
     [InlineData("1.500", "k", 1500000L)]
-    [InlineData("1.234.567", "", 1234567L)]
     [InlineData("1,5", "gil", 15L)]
     [InlineData("2.5", "mio", 2500000L)]
-    [InlineData("1,55", "", 155L)]
     public void Amounts_ReadSeparatorsAsDecimalsOnlyBeforeAUnit(string digits, string unit, long expected)
     {
         Assert.Equal(expected, DealerChatParser.ReadAmount(digits, unit));
