@@ -19,6 +19,10 @@ internal sealed class Harness : IDisposable
     public const string Dealer = "Lyra Moonfall";
     public const string Me = "Aeris Vale";
 
+    /// <summary>The zone's dice lines, and the game's own messages (trades).</summary>
+    public const XivChatType ZoneDice = (XivChatType)74;
+    public const XivChatType System = (XivChatType)57;
+
     public readonly List<string> Output = [];
     public readonly string DataFolder;
     public HostServices Host { get; private set; }

@@ -9,9 +9,6 @@ namespace BlackjackSolver.Tests;
 /// <summary>One test for each job the plug-in offers, driven through Plugin as the host drives it.</summary>
 public class JobTests
 {
-    private const XivChatType ZoneDice = (XivChatType)74;
-    private const XivChatType System = (XivChatType)57;
-
     [Fact]
     public void Load_ReadsSettingsAndStatsBack_AppliesTheTheme_AndRegistersWindowsAndCommand()
     {
@@ -87,7 +84,7 @@ public class JobTests
         Assert.Equal(9, state.DealerUpcard);
 
         h.Deal("Aeris Vale chooses to hit.");
-        h.Chat(ZoneDice, string.Empty, "Random! (1-13) 5");
+        h.Chat(Harness.ZoneDice, string.Empty, "Random! (1-13) 5");
         Assert.Equal(21, state.Hands.Single().Best);
     }
 
@@ -137,9 +134,9 @@ public class JobTests
         h.PlayToPrompt();
         Assert.Contains("\"TotalBet\": 50000", File.ReadAllText(h.StatsFile));
 
-        h.Chat(System, string.Empty, "Lyra Moonfall wishes to trade with you.");
-        h.Chat(System, string.Empty, "You hand over 100,000 gil.");
-        h.Chat(System, string.Empty, "Trade complete.");
+        h.Chat(Harness.System, string.Empty, "Lyra Moonfall wishes to trade with you.");
+        h.Chat(Harness.System, string.Empty, "You hand over 100,000 gil.");
+        h.Chat(Harness.System, string.Empty, "Trade complete.");
         h.FinishLostRound();
         h.Deal("Aeris Vale, your bank: 60,000 gil");
 

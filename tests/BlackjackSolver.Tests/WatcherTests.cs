@@ -6,9 +6,6 @@ namespace BlackjackSolver.Tests;
 /// <summary>How the chat watcher decides whom to trust and what a round does to the table and the books.</summary>
 public class WatcherTests
 {
-    private const XivChatType ZoneDice = (XivChatType)74;
-    private const XivChatType System = (XivChatType)57;
-
     [Fact]
     public void AutoLock_NeedsACompletePromptForMeOrShowingBothHands_NeverAnOutgoingTell()
     {
@@ -49,14 +46,14 @@ public class WatcherTests
     public void ZoneDice_WithoutASender_CountOnlyWhileACardIsExpectedFromTheTrustedDealer()
     {
         using var h = new Harness();
-        h.Chat(ZoneDice, string.Empty, "Random! (1-13) 3");
+        h.Chat(Harness.ZoneDice, string.Empty, "Random! (1-13) 3");
         Assert.Empty(h.State.Hands);
 
         h.PlayToPrompt();
-        h.Chat(ZoneDice, string.Empty, "Random! (1-13) 4");
+        h.Chat(Harness.ZoneDice, string.Empty, "Random! (1-13) 4");
         Assert.Equal(20, h.State.Hands.Single().Best);
         h.Deal("Aeris Vale stands on 20.");
-        h.Chat(ZoneDice, string.Empty, "Random! (1-13) 8");
+        h.Chat(Harness.ZoneDice, string.Empty, "Random! (1-13) 8");
         Assert.Equal(3, h.State.Hands.Single().Cards.Count);
         Assert.Empty(h.State.DealerCards.Skip(1));
     }
@@ -81,14 +78,14 @@ public class WatcherTests
     {
         using var h = new Harness();
         h.PlayToPrompt();
-        h.Chat(System, string.Empty, "Kira Dawn wishes to trade with you.");
-        h.Chat(System, string.Empty, "You hand over 5,000 gil.");
+        h.Chat(Harness.System, string.Empty, "Kira Dawn wishes to trade with you.");
+        h.Chat(Harness.System, string.Empty, "You hand over 5,000 gil.");
         Assert.False(h.Stats.Bank.HasBaseline);
 
-        h.Chat(System, string.Empty, "Lyra Moonfall wishes to trade with you.");
-        h.Chat(System, string.Empty, "You receive 7,000 gil.");
-        h.Chat(System, string.Empty, "Trade complete.");
-        h.Chat(System, string.Empty, "You hand over 9,000 gil.");
+        h.Chat(Harness.System, string.Empty, "Lyra Moonfall wishes to trade with you.");
+        h.Chat(Harness.System, string.Empty, "You receive 7,000 gil.");
+        h.Chat(Harness.System, string.Empty, "Trade complete.");
+        h.Chat(Harness.System, string.Empty, "You hand over 9,000 gil.");
         Assert.Equal((-7000L, 7000L, 0L), (h.Stats.Bank.OwnBalance, h.Stats.Bank.TotalPaidOut, h.Stats.Bank.TotalDeposited));
     }
 
@@ -98,7 +95,7 @@ public class WatcherTests
         using var h = new Harness();
         h.PlayToPrompt();
         h.Deal("Aeris Vale doubles down.");
-        h.Chat(ZoneDice, string.Empty, "Random! (1-13) 9");
+        h.Chat(Harness.ZoneDice, string.Empty, "Random! (1-13) 9");
 
         var hand = h.State.Hands.Single();
         Assert.Equal((100000L, HandOutcome.Busted, false), (h.State.Bet!.Value, hand.Outcome, h.State.IsMyTurn));
