@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using BlackjackSolver;
 using BlackjackSolver.Engine;
@@ -30,6 +31,8 @@ internal sealed class Harness : IDisposable
 
     public Harness(string? character = Me, string? dataFolder = null)
     {
+        // The windows format numbers in the current culture; the tests expect "50,000".
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "bjtests", Guid.NewGuid().ToString("N"));
         HostOutput.Write = Output.Add;
         Host = new HostServices(DataFolder, "BlackjackSolver") { CharacterName = character ?? string.Empty };
