@@ -526,7 +526,7 @@ public static class DealerChatParser
                     result.SubjectName = NullIfEmpty(player);
                     break;
                 case DealerEventType.BetPlaced:
-                    result.BetAmount = amount;
+                    result.BetAmount = amount ?? bet;
                     if (string.IsNullOrWhiteSpace(player))
                     {
                         result.Kind = DealerMessageKind.Bet;

@@ -77,7 +77,8 @@ public static class RecognitionText
     private static string TrimIdentityDecoration(string? value)
     {
         var start = 0;
-        var end = value!.Length;
+        value ??= string.Empty;
+        var end = value.Length;
         while (start < end && !char.IsLetterOrDigit(value[start])) start++;
         while (end > start && !char.IsLetterOrDigit(value[end - 1])) end--;
         return value[start..end].Trim();

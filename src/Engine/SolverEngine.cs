@@ -118,21 +118,22 @@ public sealed class BlackjackSolverEngine
     /// </summary>
     public double DealerBustChance(int upcardValue) => DealerOutcomes(upcardValue)[BustIndex];
 
-    private double WinMultiplier(int best, int cardCount)
+    private double WinMultiplier(int best, int cardCount, bool splitHand)
     {
-        if (best != 21)
+        // A split hand's two-card 21 is no natural and has no third card: it wins even money.
+        if (best != 21 || (splitHand && cardCount == 2))
             return 1.0;
         return cardCount == 2 ? rules.NaturalBlackjackMultiplier : rules.DirtyBlackjackMultiplier;
     }
 
     /// <summary>Expected value, per unit staked, of standing on the given total.</summary>
-    private double StandEv(int hard, bool hasAce, int cardCount, int up)
+    private double StandEv(int hard, bool hasAce, int cardCount, int up, bool splitHand = false)
     {
         if (hard > 21)
             return -1.0;
 
         var best = HandMath.Best(hard, hasAce);
-        var win = WinMultiplier(best, cardCount);
+        var win = WinMultiplier(best, cardCount, splitHand);
         var dealer = DealerOutcomes(up);
 
         double ev = 0.0;
@@ -175,7 +176,8 @@ public sealed class BlackjackSolverEngine
         }
         else
         {
-            var stand = StandEv(hard, hasAce, cardCount, up);
+            // Solve plays the dealt hand itself, so two cards here are always a split hand.
+            var stand = StandEv(hard, hasAce, cardCount, up, cardCount == 2);
             var best = HandMath.Best(hard, hasAce);
             if (best == 21)
             {
@@ -233,7 +235,7 @@ public sealed class BlackjackSolverEngine
     /// two-card hand, and may be doubled when the rules allow doubling after a split.
     ///
     /// While extra hands are still available, drawing another card of the same value allows a
-    /// re-split, whose value is halved before it is weighed against playing the hand out.
+    /// re-split, whose two hands together are weighed against playing the hand out.
     /// </summary>
     private double SplitEv(int cardValue, int up, int extraHandsLeft)
     {
@@ -250,7 +252,7 @@ public sealed class BlackjackSolverEngine
             if (drawn == cardValue && extraHandsLeft > 0)
             {
                 var deeperHand = HandEv(hard, hasAce, 2, up, rules.DoubleAfterSplit);
-                var deeperSplit = SplitEv(cardValue, up, extraHandsLeft - 1) / 2.0;
+                var deeperSplit = SplitEv(cardValue, up, extraHandsLeft - 1);
                 value = System.Math.Max(deeperHand, deeperSplit);
             }
             else
@@ -321,7 +323,7 @@ public sealed class BlackjackSolverEngine
             return new SolverResult { Explanation = "Hand is already busted." };
 
         // Stand
-        var standEv = StandEv(hard, hasAce, count, up);
+        var standEv = StandEv(hard, hasAce, count, up, isSplitHand);
         options.Add(new ActionEv(PlayerAction.Stand, standEv, true, null));
 
         // Hit

@@ -21,6 +21,9 @@ public sealed class StatsBook
     public PlayerRecord GetOrAdd(string name, string world)
     {
         var key = MakeKey(name, world);
+        // A record first seen without a world moves to the key with the world once it is known.
+        if (!Players.ContainsKey(key) && Players.Remove(MakeKey(name, string.Empty), out var earlier))
+            Players[key] = earlier;
         if (Players.TryGetValue(key, out var record))
         {
             // The world can turn up after the first sighting.
@@ -38,7 +41,7 @@ public sealed class StatsBook
     public static string MakeKey(string name, string world)
     {
         // Case is ignored, so the same name and world in any case share one record. A blank world
-        // gives its own key, apart from the same name with a world.
+        // gives its own key; GetOrAdd moves that record to the world's key once the world is known.
         return (name + "@" + world).ToLowerInvariant();
     }
 

@@ -15,7 +15,7 @@ public class ConfigWindow : Window, System.IDisposable
     /// <summary>
     /// One input buffer per entry of ProfileActions, in the same order.
     /// </summary>
-    private readonly string[] newProfilePhrases = new string[ProfileActions.Length];
+    private readonly string[] newProfilePhrases = Enumerable.Repeat(string.Empty, ProfileActions.Length).ToArray();
     private int newProfileEventIndex;
     private string newProfileEventTemplate = string.Empty;
     /// <summary>
@@ -954,16 +954,17 @@ public class ConfigWindow : Window, System.IDisposable
     private void UseLatestDealerLine(DealerProfile profile)
     {
         // Scans newest first. With no sender on the profile, the latest line from anyone is taken.
-        for (int i = state.Sniffer.Count - 1; i >= 0; i--)
-        {
-            var entry = state.Sniffer[i];
-            if (!string.IsNullOrWhiteSpace(profile.SenderName) &&
-                !RecognitionText.IdentityEquals(profile.SenderName, entry.Sender))
-                continue;
-            profileTestMessage = entry.Text;
-            profileTestResult = string.Empty;
-            return;
-        }
+        lock (state.Gate)
+            for (int i = state.Sniffer.Count - 1; i >= 0; i--)
+            {
+                var entry = state.Sniffer[i];
+                if (!string.IsNullOrWhiteSpace(profile.SenderName) &&
+                    !RecognitionText.IdentityEquals(profile.SenderName, entry.Sender))
+                    continue;
+                profileTestMessage = entry.Text;
+                profileTestResult = string.Empty;
+                return;
+            }
         profileTestPassed = false;
         profileTestResult = string.IsNullOrWhiteSpace(profile.SenderName)
             ? "The chat reader does not contain a message yet."

@@ -667,9 +667,9 @@ public class MainWindow : Window, IDisposable
             return;
         }
 
-        ImGui.TableSetupColumn("Action", ImGuiTableColumnFlags.WidthStretch, 108f);
-        ImGui.TableSetupColumn("Expected", ImGuiTableColumnFlags.WidthStretch, 140f);
-        ImGui.TableSetupColumn("Note", ImGuiTableColumnFlags.DefaultSort, 1f);
+        ImGui.TableSetupColumn("Action", ImGuiTableColumnFlags.WidthFixed, 108f);
+        ImGui.TableSetupColumn("Expected", ImGuiTableColumnFlags.WidthFixed, 140f);
+        ImGui.TableSetupColumn("Note", ImGuiTableColumnFlags.WidthStretch, 1f);
 
         foreach (var option in result.Options)
         {

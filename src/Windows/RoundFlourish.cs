@@ -201,7 +201,7 @@ internal static class RoundFlourish
             var x = centre.X
                   + ( Random01( i * 5 + 1 ) - 0.5f ) * size.X * 0.92f
                   + MathF.Sin( age * 2.1f + i ) * 8f;
-            var y = origin + age * ( 30f + Random01( i * 5 + 2 ) * 48f );
+            var y = origin - age * ( 30f + Random01( i * 5 + 2 ) * 48f );
             var point = new Vector2( x, y );
             var radius = 1.5f + Random01( i * 5 + 3 ) * 1.7f;
             draw.AddCircleFilled( point, radius, Colour( accent with { W = life * FadeOut * alpha } ), 10 );

@@ -573,8 +573,8 @@ namespace Dalamud.Bindings.ImGui
     public enum ImGuiTableColumnFlags
     {
         None = 0,
-        DefaultSort = 1 << 1,
         WidthStretch = 1 << 3,
+        WidthFixed = 1 << 4,
     }
 
     [Flags]

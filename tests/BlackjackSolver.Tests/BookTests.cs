@@ -56,7 +56,7 @@ public class BookTests
         Assert.Equal(1 / 3.0, record.WinRate, 6);
 
         book.RecordBet("Aeris Vale", "Twintania", 10);
-        Assert.Equal(2, book.Players.Count);
+        Assert.Equal(("Twintania", 2510L), (book.Players.Values.Single().World, book.Players.Values.Single().TotalBet));
         book.Reset();
         Assert.Empty(book.Players);
     }

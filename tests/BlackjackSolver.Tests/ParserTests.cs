@@ -117,5 +117,8 @@ public class ParserTests
         Assert.Equal("Aeris Vale", loss.ResultGroups.Single().Names.Single());
         Assert.False(DealerChatParser.Parse("Lose: Aeris Vale (20k) again", null, null, templates, false).FromEventTemplate);
         Assert.False(DealerChatParser.Parse("Anything Aeris", null, null, templates, false).FromEventTemplate);
+
+        var bet = new List<DealerEventRule> { new() { Event = DealerEventType.BetPlaced, Template = "{player} stakes {bet}" } };
+        Assert.Equal(20000L, DealerChatParser.Parse("Aeris Vale stakes 20k", null, null, bet, false).BetAmount);
     }
 }

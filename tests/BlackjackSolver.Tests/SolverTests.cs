@@ -72,6 +72,25 @@ public class SolverTests
     }
 
     [Fact]
+    public void Solver_SplitHandsWinEvenMoneyOnTwoCard21_AndAReSplitCountsBothHands()
+    {
+        var threeToTwo = new BlackjackSolverEngine(new TableRules());
+        var evenMoney = new BlackjackSolverEngine(new TableRules { NaturalBlackjackMultiplier = 1f });
+        double SplitEv(BlackjackSolverEngine engine, int rank) =>
+            engine.Solve(Hand(rank, rank), 6, false, true, false, false).Options.Single(o => o.Action == PlayerAction.Split).Ev;
+        Assert.Equal(SplitEv(evenMoney, 1), SplitEv(threeToTwo, 1), 9);
+        Assert.Equal(evenMoney.Solve(Hand(1, 10), 6, false, false, false, true).Edge,
+            threeToTwo.Solve(Hand(1, 10), 6, false, false, false, true).Edge, 9);
+
+        // One more hand allowed: a third 8 (1 in 13) may split again instead of playing 16 out.
+        var once = threeToTwo.Solve(Hand(8, 8), 6, false, false, false, false);
+        var playOut = once.Edge;
+        var splitOnce = SplitEv(threeToTwo, 8);
+        var resplit = SplitEv(new BlackjackSolverEngine(new TableRules { MaxHands = 3 }), 8);
+        Assert.Equal(splitOnce + 2.0 / 13 * (Math.Max(playOut, splitOnce) - playOut), resplit, 9);
+    }
+
+    [Fact]
     public void Solver_CharlieMakesASmallManyCardHandWorthHitting()
     {
         var four = Hand(2, 3, 4, 5);

@@ -27,6 +27,14 @@ public class WatcherTests
     }
 
     [Fact]
+    public void PlayerIdentity_TakesAWorldJoinedToTheName_AndNeverAMissingName()
+    {
+        Assert.True(RecognitionText.PlayerIdentityEquals("Aeris Vale", "Aeris ValeTwintania"));
+        Assert.False(RecognitionText.PlayerIdentityEquals(null, "Aeris Vale"));
+        Assert.False(RecognitionText.PlayerIdentityEquals("Aeris Vale", null));
+    }
+
+    [Fact]
     public void HeldLines_AreReplayedForTheLockedDealerOnly_AndRepeatsWithinFourSecondsCountOnce()
     {
         using var h = new Harness();
