@@ -83,8 +83,7 @@ public class SolverTests
             threeToTwo.Solve(Hand(1, 10), 6, false, false, false, true).Edge, 9);
 
         // One more hand allowed: a third 8 (1 in 13) may split again instead of playing 16 out.
-        var once = threeToTwo.Solve(Hand(8, 8), 6, false, false, false, false);
-        var playOut = once.Edge;
+        var playOut = threeToTwo.Solve(Hand(8, 8), 6, false, false, false, false).Edge;
         var splitOnce = SplitEv(threeToTwo, 8);
         var resplit = SplitEv(new BlackjackSolverEngine(new TableRules { MaxHands = 3 }), 8);
         Assert.Equal(splitOnce + 2.0 / 13 * (Math.Max(playOut, splitOnce) - playOut), resplit, 9);
