@@ -646,7 +646,7 @@ public sealed class ChatWatcher : IDisposable
                 // A dealer hand counts as the dealer's turn once we are past the deal and all our
                 // hands are resolved. Before the deal it only moves to InitialDeal. These
                 // comparisons rely on the order of the TablePhase values.
-                if (state.DealerIsPlaying || ((int)state.Phase >= (int)TablePhase.PlayerTurns && AllPlayerHandsResolved()))
+                if (state.DealerIsPlaying || (state.Phase >= TablePhase.PlayerTurns && AllPlayerHandsResolved()))
                 {
                     state.AdvancePhase(TablePhase.DealerTurn);
                     state.DealerIsPlaying = true;
@@ -654,7 +654,7 @@ public sealed class ChatWatcher : IDisposable
                     state.DiceGoTo = DealTarget.Dealer;
                     state.ClearOffers();
                 }
-                else if ((int)state.Phase < (int)TablePhase.InitialDeal)
+                else if (state.Phase < TablePhase.InitialDeal)
                 {
                     state.AdvancePhase(TablePhase.InitialDeal);
                 }
@@ -698,7 +698,7 @@ public sealed class ChatWatcher : IDisposable
                 // A balance is taken from a profile event naming us or no one, from text naming
                 // us, or from text that names no other seen player.
                 if ((parsed.FromEventTemplate && (
-                    string.IsNullOrWhiteSpace(parsed.SubjectName) || IsMe(parsed.SubjectName!))) ||
+                    string.IsNullOrWhiteSpace(parsed.SubjectName) || IsMe(parsed.SubjectName))) ||
                     MentionsMe(text) || string.IsNullOrWhiteSpace(FindOtherName(text)))
                 {
                     if (parsed.Amount is { } bank)
@@ -793,12 +793,12 @@ public sealed class ChatWatcher : IDisposable
             return;
         }
 
-        stats.RecordBet(parsed.EntryName, parsed.EntryWorld, parsed.Amount!.Value);
-        RememberRoundBettor(parsed.EntryName, parsed.EntryWorld, parsed.Amount!.Value);
+        stats.RecordBet(parsed.EntryName, parsed.EntryWorld, amount);
+        RememberRoundBettor(parsed.EntryName, parsed.EntryWorld, amount);
         state.NoteKnownPlayer(parsed.EntryName);
         if (IsMe(parsed.EntryName))
             state.Bet = parsed.Amount;
-        state.AddLog($"{parsed.EntryName} bets {parsed.Amount!.Value:N0}",
+        state.AddLog($"{parsed.EntryName} bets {amount:N0}",
             parsed.Kind, IsMe(parsed.EntryName));
         StatsChanged?.Invoke();
     }
@@ -811,19 +811,19 @@ public sealed class ChatWatcher : IDisposable
         var changed = false;
         // Every bettor remembered this round gets a push with net 0, and those already resulted
         // are skipped. Other players' totals are recorded as 0.
-        foreach (var better in roundBettors)
+        foreach (var bettor in roundBettors)
         {
-            if (!recognition.TryAcceptResult(better.Name, better.World, null, isSummary: true))
+            if (!recognition.TryAcceptResult(bettor.Name, bettor.World, null, isSummary: true))
                 continue;
 
-            var mine = IsMe(better.Name);
-            stats.RecordResult(better.Name, better.World, RoundOutcome.Push,
+            var mine = IsMe(bettor.Name);
+            stats.RecordResult(bettor.Name, bettor.World, RoundOutcome.Push,
                 mine ? MyFinalTotal() : 0, 0L);
-            state.NoteKnownPlayer(better.Name);
-            state.AddLog($"{better.Name}: Push", parsed.Kind, isMe: mine);
+            state.NoteKnownPlayer(bettor.Name);
+            state.AddLog($"{bettor.Name}: Push", parsed.Kind, isMe: mine);
             if (mine)
             {
-                stats.RecordMyRound(MyFinalTotal(), DealerFinalTotal(), RoundOutcome.Push, better.Amount, 0L);
+                stats.RecordMyRound(MyFinalTotal(), DealerFinalTotal(), RoundOutcome.Push, bettor.Amount, 0L);
                 state.NoteMyOutcome(RoundOutcome.Push, 0L, MyFinalTotal(), DealerFinalTotal());
                 // A push leaves the bank untouched.
             }
@@ -894,19 +894,19 @@ public sealed class ChatWatcher : IDisposable
 
     private void RememberRoundBettor(string name, string world, long amount)
     {
-        foreach (var better in roundBettors)
+        foreach (var bettor in roundBettors)
         {
             // Same name, with the worlds equal or either one blank, updates the entry. This resets
             // OriginalAmount and fills a missing world.
-            if (RecognitionText.IdentityEquals(better.Name, name) &&
-                (string.IsNullOrWhiteSpace(better.World) ||
+            if (RecognitionText.IdentityEquals(bettor.Name, name) &&
+                (string.IsNullOrWhiteSpace(bettor.World) ||
                  string.IsNullOrWhiteSpace(world) ||
-                 RecognitionText.IdentityEquals(better.World, world)))
+                 RecognitionText.IdentityEquals(bettor.World, world)))
             {
-                better.Amount = amount;
-                better.OriginalAmount = amount;
-                if (string.IsNullOrWhiteSpace(better.World))
-                    better.World = world;
+                bettor.Amount = amount;
+                bettor.OriginalAmount = amount;
+                if (string.IsNullOrWhiteSpace(bettor.World))
+                    bettor.World = world;
                 return;
             }
         }
@@ -1062,17 +1062,17 @@ public sealed class ChatWatcher : IDisposable
     {
         // Non-trade lines return false and continue through normal handling. Any recognised trade
         // line is consumed.
-        var t = DealerChatParser.ParseTradeOnly(text);
-        if (t is null)
+        var trade = DealerChatParser.ParseTradeOnly(text);
+        if (trade is null)
             return false;
 
         lock (state.Gate)
         {
-            state.AddSniffer(new SniffEntry { Text = text, Kind = t.Kind, Detail = Describe(t) });
-            switch (t.Kind)
+            state.AddSniffer(new SniffEntry { Text = text, Kind = trade.Kind, Detail = Describe(trade) });
+            switch (trade.Kind)
             {
                 case DealerMessageKind.TradePartner:
-                    tradePartner = PreferredTradePartner(t.EntryName, payloadIdentities);
+                    tradePartner = PreferredTradePartner(trade.EntryName, payloadIdentities);
                     tradePartnerAt = DateTime.Now;
                     return true;
                 case DealerMessageKind.TradeCommit:
@@ -1081,10 +1081,10 @@ public sealed class ChatWatcher : IDisposable
                     tradePartnerAt = DateTime.MinValue;
                     return true;
                 case DealerMessageKind.TradeGilOut:
-                    ApplyTradeGil(t.Amount ?? 0, handedOver: true);
+                    ApplyTradeGil(trade.Amount ?? 0, handedOver: true);
                     return true;
                 case DealerMessageKind.TradeGilIn:
-                    ApplyTradeGil(t.Amount ?? 0, handedOver: false);
+                    ApplyTradeGil(trade.Amount ?? 0, handedOver: false);
                     return true;
             }
         }
@@ -1173,7 +1173,7 @@ public sealed class ChatWatcher : IDisposable
         switch (state.DiceGoTo)
         {
             case DealTarget.Me:
-                if ((int)state.Phase < (int)TablePhase.InitialDeal)
+                if (state.Phase < TablePhase.InitialDeal)
                     state.AdvancePhase(TablePhase.InitialDeal);
                 var hand = state.GetHand(state.ActiveHand);
                 // A roll for a resolved hand is dropped.
@@ -1194,7 +1194,7 @@ public sealed class ChatWatcher : IDisposable
                 break;
 
             case DealTarget.Dealer:
-                if (state.DealerIsPlaying || (int)state.Phase >= (int)TablePhase.PlayerTurns)
+                if (state.DealerIsPlaying || state.Phase >= TablePhase.PlayerTurns)
                     state.AdvancePhase(TablePhase.DealerTurn);
                 else
                     state.AdvancePhase(TablePhase.InitialDeal);
@@ -1212,7 +1212,7 @@ public sealed class ChatWatcher : IDisposable
         // Read before AdvancePhase moves the phase to InitialDeal. Reading it afterwards would
         // lose whether the dealer was already past the player turns.
         var dealerIsAlreadyPlaying = state.DealerIsPlaying ||
-            (int)state.Phase >= (int)TablePhase.PlayerTurns;
+            state.Phase >= TablePhase.PlayerTurns;
         state.AdvancePhase(TablePhase.InitialDeal);
         if (!string.IsNullOrWhiteSpace(parsed.SubjectName))
             state.NoteName(parsed.SubjectName);
@@ -1426,7 +1426,7 @@ public sealed class ChatWatcher : IDisposable
     private void ApplyDealerTotal(ParsedMessage parsed)
     {
         // In the dealer's turn the total sits in the player slot of its stand line.
-        if (parsed.DealerTotal is { } total || (state.DealerIsPlaying && parsed.PlayerTotal is { } stand))
+        if (parsed.DealerTotal is not null || (state.DealerIsPlaying && parsed.PlayerTotal is not null))
             ApplyDealerTotal(parsed.DealerTotal ?? parsed.PlayerTotal!.Value);
     }
 
@@ -1595,9 +1595,9 @@ public sealed class ChatWatcher : IDisposable
 
         // Before the deal this moves to InitialDeal. Past the deal it moves to PlayerTurns. During
         // the deal the phase stays.
-        if ((int)state.Phase < (int)TablePhase.InitialDeal)
+        if (state.Phase < TablePhase.InitialDeal)
             state.AdvancePhase(TablePhase.InitialDeal);
-        else if ((int)state.Phase > (int)TablePhase.InitialDeal)
+        else if (state.Phase > TablePhase.InitialDeal)
             state.AdvancePhase(TablePhase.PlayerTurns);
 
         var handIndex = parsed.HandIndex ?? state.ActiveHand;
@@ -1700,8 +1700,8 @@ public sealed class ChatWatcher : IDisposable
     {
         // A named subject decides on its own. Otherwise the text must name us, or it must be our
         // own turn while the dealer is not playing.
-        if (!string.IsNullOrWhiteSpace(parsed?.SubjectName))
-            return IsMe(parsed!.SubjectName!);
+        if (!string.IsNullOrWhiteSpace(parsed.SubjectName))
+            return IsMe(parsed.SubjectName);
         if (MentionsMe(text))
             return true;
         return state.Phase == TablePhase.PlayerTurns && state.IsMyTurn && !state.DealerIsPlaying;
@@ -1815,18 +1815,18 @@ public sealed class ChatWatcher : IDisposable
         if (parsed.HasAnyOffer)
         {
             // Offer letters: H hit, S stand, D double, P split, U surrender.
-            var s = string.Empty;
+            var offers = string.Empty;
             if (parsed.OffersHit)
-                s += "H";
+                offers += "H";
             if (parsed.OffersStand)
-                s += "S";
+                offers += "S";
             if (parsed.OffersDouble)
-                s += "D";
+                offers += "D";
             if (parsed.OffersSplit)
-                s += "P";
+                offers += "P";
             if (parsed.OffersSurrender)
-                s += "U";
-            parts.Add("offers=" + s);
+                offers += "U";
+            parts.Add("offers=" + offers);
         }
         if (!string.IsNullOrWhiteSpace(parsed.SubjectName))
             parts.Add("subject=" + parsed.SubjectName);

@@ -205,12 +205,12 @@ public static class DealerChatParser
             return result;
         }
 
-        var namedGooey = NamedGotTotal.Match(text);
-        if (namedGooey.Success
-            && int.TryParse(namedGooey.Groups["total"].Value, out var namedResultTotal)
+        var namedGot = NamedGotTotal.Match(text);
+        if (namedGot.Success
+            && int.TryParse(namedGot.Groups["total"].Value, out var namedResultTotal)
             && namedResultTotal is >= 1 and <= 30)
         {
-            var subject = CleanPlayerName(namedGooey.Groups["name"].Value);
+            var subject = CleanPlayerName(namedGot.Groups["name"].Value);
             var dealer = dealerSubject || DealerWord.IsMatch(subject);
             result.Kind = dealer ? DealerMessageKind.DealerHand : DealerMessageKind.PlayerHand;
             result.MentionsDealerSubject = dealer;
@@ -357,11 +357,11 @@ public static class DealerChatParser
             return result;
         }
 
-        var bettles = BetWord.Match(text);
-        if (bettles.Success)
+        var bet = BetWord.Match(text);
+        if (bet.Success)
         {
             result.Kind = DealerMessageKind.Bet;
-            result.Amount = ReadAmount(bettles.Groups["amt"].Value, bettles.Groups["unit"].Value);
+            result.Amount = ReadAmount(bet.Groups["amt"].Value, bet.Groups["unit"].Value);
             result.BetAmount = result.Amount;
             return result;
         }

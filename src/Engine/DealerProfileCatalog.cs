@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -77,16 +76,16 @@ public static class DealerProfileCatalog
     {
         List<DealerPhraseRule> rules = [];
         if (profile.Phrases is null) return rules;
-        foreach (var template in profile.Phrases)
+        foreach (var phrase in profile.Phrases)
         {
-            if (template is null || template.Action == PlayerAction.None || string.IsNullOrWhiteSpace(template.Phrase))
+            if (phrase is null || phrase.Action == PlayerAction.None || string.IsNullOrWhiteSpace(phrase.Phrase))
                 continue;
 
             rules.Add(new DealerPhraseRule
             {
                 DealerName = profile.SenderName,
-                Action = template.Action,
-                Phrase = template.Phrase,
+                Action = phrase.Action,
+                Phrase = phrase.Phrase,
             });
         }
 
@@ -118,18 +117,18 @@ public static class DealerProfileCatalog
     {
         var words = RecognitionText.NormaliseWords(phrase);
         if (words.Length == 0) return string.Empty;
-        var wordCount = words.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var wordList = words.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // Length counts characters of the normalised text, not words. So "hit" (3) and "ok" (2)
         // end here, before the common-word check.
         if (words.Length <= 3) return "This phrase is very short and may match ordinary chat.";
-        if (wordCount.Length == 1 && CommonSingleWords.Contains(wordCount[0]))
-            return $"The single word \"{wordCount[0]}\" is very common. Prefer two distinctive words.";
-        if (wordCount.Length == 1) return "A single word is easier to trigger accidentally. Prefer two distinctive words when possible.";
+        if (wordList.Length == 1 && CommonSingleWords.Contains(wordList[0]))
+            return $"The single word \"{wordList[0]}\" is very common. Prefer two distinctive words.";
+        if (wordList.Length == 1) return "A single word is easier to trigger accidentally. Prefer two distinctive words when possible.";
         // Digits are checked on the raw phrase. Only the first warning that applies is returned,
         // in this order.
         if (phrase.Any(char.IsDigit))
             return "This phrase contains a changing number. Remove cards, totals and bet amounts.";
-        if (wordCount.Length > 10) return "This looks like a complete message. Keep only the stable action wording.";
+        if (wordList.Length > 10) return "This looks like a complete message. Keep only the stable action wording.";
         return string.Empty;
     }
 

@@ -293,12 +293,12 @@ public static class RoundReplayRunner
 
     private static bool LooksLikeRuleExplanation(string text)
     {
-        var t = RecognitionText.NormaliseWords(text);
-        return RecognitionText.ContainsPhrase(t, "rule")
-            || RecognitionText.ContainsPhrase(t, "rules")
-            || RecognitionText.ContainsPhrase(t, "auto win unless")
-            || RecognitionText.ContainsPhrase(t, "bank system")
-            || RecognitionText.ContainsPhrase(t, "bets range");
+        var words = RecognitionText.NormaliseWords(text);
+        return RecognitionText.ContainsPhrase(words, "rule")
+            || RecognitionText.ContainsPhrase(words, "rules")
+            || RecognitionText.ContainsPhrase(words, "auto win unless")
+            || RecognitionText.ContainsPhrase(words, "bank system")
+            || RecognitionText.ContainsPhrase(words, "bets range");
     }
 
     private static string BuildDiagnostic(
