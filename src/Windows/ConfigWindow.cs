@@ -46,7 +46,7 @@ public class ConfigWindow : Window, System.IDisposable
     private int replayMapStep = -1;
     private bool replayMapEventMode;
     /// <summary>
-    /// An index into the action combo at 1117, not a PlayerAction value.
+    /// An index into the action combo of DrawReplayMapEditor, not a PlayerAction value.
     /// </summary>
     private int replayMapAction;
     private int replayMapEventIndex;
@@ -66,7 +66,7 @@ public class ConfigWindow : Window, System.IDisposable
             MaximumSize = new Vector2(float.MaxValue, float.MaxValue),
         };
 
-        // Must run before CurrentDealerSender at 56, which reads configuration.DealerNameFilter;
+        // Must run before CurrentDealerSender, which reads configuration.DealerNameFilter;
         // swapping the two lines would dereference a null field.
         configuration = plugin.Configuration;
         replayDealer = CurrentDealerSender();
@@ -715,8 +715,8 @@ public class ConfigWindow : Window, System.IDisposable
 
         BjUi.DrawAccentDivider(BjTheme.Gold);
         // Deletion takes two clicks. The first click arms the current index. Changing the
-        // selection resets the armed index to -1 (see 576 and 601), so a confirm can never land on
-        // a different profile.
+        // selection resets the armed index to -1, so a confirm can never land on a different
+        // profile.
         if (deleteProfileArmed != selectedDealerProfile)
         {
             if (BjUi.DangerButton("Delete profile"))
@@ -730,7 +730,7 @@ public class ConfigWindow : Window, System.IDisposable
                 configuration.DealerProfiles.RemoveAt(selectedDealerProfile);
                 // Moves the selection to the previous slot when the last entry is removed, for
                 // example deleting index 2 of 3 leaves 1. Removing the only profile gives -1, and
-                // the next frame returns early at 580.
+                // the next frame returns early on the empty list.
                 selectedDealerProfile = System.Math.Min(selectedDealerProfile, configuration.DealerProfiles.Count - 1);
                 deleteProfileArmed = -1;
                 profileStatus = "Deleted " + deletedLabel + ".";
@@ -794,7 +794,7 @@ public class ConfigWindow : Window, System.IDisposable
                 // instead.
                 if (DealerProfileCatalog.TryAddPhrase(profile, action, newProfilePhrases[actionIndex], out string message))
                 {
-                    // The warning is taken before the buffer is cleared at 724, so it describes
+                    // The warning is taken before the buffer is cleared below, so it describes
                     // the phrase that was just added.
                     string warning = DealerProfileCatalog.GetPhraseWarning(newProfilePhrases[actionIndex]);
                     profileStatus = string.IsNullOrWhiteSpace(warning)
@@ -1117,7 +1117,7 @@ public class ConfigWindow : Window, System.IDisposable
         ImGui.Spacing();
         BjUi.DrawSectionHeader("Timeline", "Every row shows the parser result and the live state after that message.", BjTheme.Gold);
         // EndChild is called whatever BeginChild returned, as ImGui requires; the matching End
-        // calls for tabs at 87-123 run only when Begin returned true.
+        // calls for tabs in Draw run only when Begin returned true.
         if (ImGui.BeginChild("##roundreplaytimeline", new Vector2(0f, 330f), true))
         {
             foreach (var step in result.Steps)
@@ -1174,7 +1174,8 @@ public class ConfigWindow : Window, System.IDisposable
         replayMapSourceText = step.Text;
         replayMapPhrase = step.Text;
         // Pre-selects a combo index (0 Hit, 1 Stand, 3 Split) from what the parser thought the
-        // line was. These are indices into the 1117 combo, not PlayerAction values.
+        // line was. These are indices into the action combo of DrawReplayMapEditor, not
+        // PlayerAction values.
         replayMapAction = step.ActualKind switch
         {
             DealerMessageKind.SplitAnnouncement => 3,
@@ -1291,8 +1292,8 @@ public class ConfigWindow : Window, System.IDisposable
             profile.SenderName = dealer;
 
         // The combo index is shifted by one to get the action: index 0 (Hit) becomes PlayerAction
-        // value 1, and so on. The combo order at 1117 must match Hit, Stand, Double, Split,
-        // Surrender as consecutive enum values starting at 1.
+        // value 1, and so on. The combo order in DrawReplayMapEditor must match Hit, Stand, Double,
+        // Split, Surrender as consecutive enum values starting at 1.
         var action = (PlayerAction)(replayMapAction + 1);
         if (!DealerProfileCatalog.TryAddPhrase(profile, action, replayMapPhrase, out string status))
         {
