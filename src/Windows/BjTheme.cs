@@ -27,7 +27,7 @@ internal static class BjTheme
 
     // Accents and states.
     public static Vector4 Neon { get; private set; }
-    public static Vector4 Need { get; private set; }
+    public static Vector4 NeonLight { get; private set; }
     public static Vector4 Gold { get; private set; }
     public static Vector4 Success { get; private set; }
     public static Vector4 Waiting { get; private set; }
@@ -57,7 +57,7 @@ internal static class BjTheme
             Text = new Vector4(0.953f, 0.918f, 0.937f, 1f);
             Muted = new Vector4(0.624f, 0.561f, 0.604f, 1f);
             Neon = new Vector4(1.000f, 0.165f, 0.365f, 1f);
-            Need = new Vector4(1.000f, 0.333f, 0.478f, 1f);
+            NeonLight = new Vector4(1.000f, 0.333f, 0.478f, 1f);
         }
         else
         {
@@ -70,7 +70,7 @@ internal static class BjTheme
             Text = new Vector4(0.918f, 0.945f, 0.941f, 1f);
             Muted = new Vector4(0.557f, 0.620f, 0.612f, 1f);
             Neon = new Vector4(0.184f, 0.867f, 0.765f, 1f);
-            Need = new Vector4(0.373f, 0.914f, 0.835f, 1f);
+            NeonLight = new Vector4(0.373f, 0.914f, 0.835f, 1f);
         }
 
         Gold = new Vector4(0.965f, 0.765f, 0.310f, 1f);

@@ -25,8 +25,8 @@ internal static class BjUi
         ImGui.PushStyleColor(ImGuiCol.Header, BjTheme.Neon with { W = 0.12f });
         ImGui.PushStyleColor(ImGuiCol.HeaderHovered, BjTheme.Neon with { W = 0.19f });
         ImGui.PushStyleColor(ImGuiCol.HeaderActive, BjTheme.Neon with { W = 0.26f });
-        ImGui.PushStyleColor(ImGuiCol.CheckMark, BjTheme.Need);
-        ImGui.PushStyleColor(ImGuiCol.SliderGrab, BjTheme.Need);
+        ImGui.PushStyleColor(ImGuiCol.CheckMark, BjTheme.NeonLight);
+        ImGui.PushStyleColor(ImGuiCol.SliderGrab, BjTheme.NeonLight);
         ImGui.PushStyleColor(ImGuiCol.SliderGrabActive, BjTheme.Gold);
         ImGui.PushStyleColor(ImGuiCol.Separator, BjTheme.Border);
         ImGui.PushStyleColor(ImGuiCol.SeparatorHovered, BjTheme.Neon with { W = 0.5f });
@@ -231,10 +231,10 @@ internal static class BjUi
 
     public static bool PrimaryButton(string label, Vector2 size = default)
     {
-        using var background = ImRaii.PushColor(ImGuiCol.Button, BjTheme.Need with { W = 0.16f });
+        using var background = ImRaii.PushColor(ImGuiCol.Button, BjTheme.NeonLight with { W = 0.16f });
         using var hovered = ImRaii.PushColor(ImGuiCol.ButtonHovered, BjTheme.Neon with { W = 0.25f });
         using var active = ImRaii.PushColor(ImGuiCol.ButtonActive, BjTheme.Neon with { W = 0.34f });
-        using var border = ImRaii.PushColor(ImGuiCol.Border, BjTheme.Need with { W = 0.42f });
+        using var border = ImRaii.PushColor(ImGuiCol.Border, BjTheme.NeonLight with { W = 0.42f });
         using var style = ImRaii.PushStyle(ImGuiStyleVar.FrameBorderSize, 1f);
         // A default size lets ImGui size the button to its label.
         return size == default ? ImGui.Button(label) : ImGui.Button(label, size);

@@ -917,7 +917,7 @@ public class MainWindow : Window, IDisposable
             return;
         }
 
-        ImGui.TextColored(BjTheme.Muted, $"The last {600} lines the plugin looked at and what it read out of each.");
+        ImGui.TextColored(BjTheme.Muted, $"The last {TableState.MaxSniffer} lines the plugin looked at and what it read out of each.");
 
         if (BjUi.GoldButton("Export to file"))
         {
@@ -1542,8 +1542,8 @@ public class MainWindow : Window, IDisposable
         var end = new Vector2(origin.X + CardWidth, origin.Y + CardHeight);
         var draw = ImGui.GetWindowDrawList();
 
-        // Red suits use the Need colour, and every other suit uses the normal text colour.
-        var text = card.IsRedSuit ? BjTheme.Need : BjTheme.Text;
+        // Red suits use the light neon colour, and every other suit uses the normal text colour.
+        var text = card.IsRedSuit ? BjTheme.NeonLight : BjTheme.Text;
 
         draw.AddRectFilled(origin, end, ImGui.ColorConvertFloat4ToU32(BjTheme.CardElevated), 6f);
         draw.AddRect(origin, end, ImGui.ColorConvertFloat4ToU32(text with { W = 0.55f }), 6f, ImDrawFlags.None, 1.4f);

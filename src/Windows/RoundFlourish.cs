@@ -204,7 +204,7 @@ internal static class RoundFlourish
             var y = origin - age * ( 30f + Random01( i * 5 + 2 ) * 48f );
             var point = new Vector2( x, y );
             var radius = 1.5f + Random01( i * 5 + 3 ) * 1.7f;
-            draw.AddCircleFilled( point, radius, Colour( accent with { W = life * FadeOut * alpha } ), 10 );
+            draw.AddCircleFilled( point, radius, Colour( accent with { W = life * 0.55f * alpha } ), 10 );
         }
     }
 
@@ -250,7 +250,7 @@ internal static class RoundFlourish
             draw.AddText( font, scale, headlineOrigin + offset, glow, headline );
         }
 
-        var ink = Vector4.Lerp( accent, BjTheme.Text, FadeOut );
+        var ink = Vector4.Lerp( accent, BjTheme.Text, 0.55f );
         draw.AddText( font, scale, headlineOrigin, Colour( ink with { W = alpha } ), headline );
 
         var lineY = headlineOrigin.Y + headlineHeight + 6f;
