@@ -192,7 +192,6 @@ public sealed class ChatWatcher : IDisposable
     {
         lock (state.Gate)
         {
-            var now = receivedAt;
             var activeProfilePhrases = ActivePhraseRules(senderIdentities);
             var activeProfileEvents = ActiveEventRules(senderIdentities);
             var zoneStructureSource = chatKind == ZoneChatKind;
@@ -236,7 +235,7 @@ public sealed class ChatWatcher : IDisposable
                 // A line without an identity could never be matched to a confirmed dealer later,
                 // so it is not held.
                 if (buffersStructuralCandidate)
-                    pendingDealerLines.Add(sender, senderIdentities, text, chatKind, parsed.Kind, now);
+                    pendingDealerLines.Add(sender, senderIdentities, text, chatKind, parsed.Kind, receivedAt);
 
                 state.AddSniffer(new SniffEntry
                 {
@@ -258,7 +257,7 @@ public sealed class ChatWatcher : IDisposable
 
             // Replay the lines held for this dealer before the current one.
             var buffered = senderIdentities.Count > 0
-                ? pendingDealerLines.TakeFor(senderIdentities, now)
+                ? pendingDealerLines.TakeFor(senderIdentities, receivedAt)
                 : [];
             // Held player lines are checked first, so a name that appears as a player in them is
             // never learned as the dealer's alias. A newly learned alias makes the current line

@@ -1430,9 +1430,8 @@ public class ConfigWindow : Window, System.IDisposable
     /// itself through ReferenceEquals, so re-entering its own sender succeeds. The value is not
     /// trimmed here.
     /// </summary>
-    private void TrySetProfileSender(DealerProfile profile, string value)
+    private void TrySetProfileSender(DealerProfile profile, string candidate)
     {
-        string candidate = value;
         int conflict = DealerProfileCatalog.FindBySender(configuration.DealerProfiles, candidate);
         if (!string.IsNullOrWhiteSpace(candidate) && conflict >= 0 &&
             !ReferenceEquals(configuration.DealerProfiles[conflict], profile))
