@@ -257,7 +257,7 @@ public static class DealerChatParser
             }
         }
 
-        // CRITICAL: A first dealing announcement without any cards is not player cards.
+        // A first dealing announcement without any cards is not player cards.
         if (DealingAnnouncement.IsMatch(text) && result.PlayerCards.Count == 0)
         {
             result.Kind = DealerMessageKind.DealingAnnouncement;
